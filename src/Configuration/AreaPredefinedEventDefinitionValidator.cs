@@ -1,6 +1,6 @@
 using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
-using static FendaVia.Influx.HydraulicEvent.AreaAttachedSeriesPredefinedDefinitionExtension;
+using static FendaVia.Influx.HydraulicEvent.Configuration.AreaAttachedSeriesPredefinedDefinitionExtension;
 
 namespace FendaVia.Influx.HydraulicEvent.Configuration;
 
