@@ -92,7 +92,7 @@ public class AreaAttachedSeriesPredefinedDefinition : PredefinedHydraulicEventDe
         base.OnValidate(context);
         // Exactly one condition is allowed, and it must be a ConfigurationConditionGreater. Having
         // zero conditions or more than one also adds the error.
-        if (Conditions.SingleOrDefault() is not ConfigurationConditionGreater)
+        if (Conditions.Count != 1 || Conditions[0] is not ConfigurationConditionGreater)
         {
             context.AddError(HydraulicEventResources.ConditionGreaterRequired);
         }
