@@ -101,13 +101,14 @@ namespace FendaVia.Influx.Entities.Reservoirs
         public IReadOnlyList<HydraulicEvent> Get(HydraulicEventQuery query)
             => Select(e => e.AreaId == query.AreaId && e.Overlaps(query.StartDate, query.EndDate));
 
+        /// <summary>Deleting a parent event deletes its children too.</summary>
         public void SynchronizeHydraulicEvents(IList<Guid> eventIdsToDelete, IList<HydraulicEvent> eventsToAdd)
         {
             lock (events)
             {
-                foreach (var id in eventIdsToDelete)
+                foreach (var deleted in events.Values.Where(e => eventIdsToDelete.Contains(e.Id) || e.ParentId is { } parent && eventIdsToDelete.Contains(parent)).ToList())
                 {
-                    events.Remove(id);
+                    events.Remove(deleted.Id);
                 }
                 foreach (var hydraulicEvent in eventsToAdd)
                 {
