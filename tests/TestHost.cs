@@ -34,6 +34,7 @@ internal sealed class TestHost : IAsyncDisposable, ILoggerProvider
             builder.Logging.AddProvider(host);
             builder.Configuration.AddInMemoryCollection(settings ?? []);
         });
+        File.Delete(path);
         if (host.App != null)
         {
             await host.App.StartAsync();

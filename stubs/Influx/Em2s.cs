@@ -49,11 +49,11 @@ namespace FendaVia.Em2s
     }
 
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property)]
-    public class LocalizableDisplayNameAttribute(Type resourceType, string resourceName) : Attribute
+    public class LocalizableDisplayNameAttribute : Attribute
     {
-        public Type ResourceType { get; } = resourceType;
-
-        public string ResourceName { get; } = resourceName;
+        public LocalizableDisplayNameAttribute(Type resourceType, string resourceName)
+        {
+        }
     }
 
     public class ReadOnlyEntitySet(IEnumerable<EntityBase> entities) : IEnumerable<EntityBase>
