@@ -24,7 +24,11 @@ namespace FendaVia.Influx.SpecializedRepositories
 
         public IList<HydraulicEventValue> ReferenceValues { get; set; } = [];
 
-        internal bool Overlaps(DateTime? start, DateTime? end) => (end == null || StartDate <= end) && (start == null || EndDate == null || EndDate >= start);
+        internal bool Overlaps(DateTime? start, DateTime? end) => Overlaps(StartDate, EndDate, start, end);
+
+        /// <summary>Whether [startDate, endDate] (no end: still on) overlaps [start, end] (no bound: unbounded).</summary>
+        internal static bool Overlaps(DateTime startDate, DateTime? endDate, DateTime? start, DateTime? end)
+            => (end == null || startDate <= end) && (start == null || endDate == null || endDate >= start);
     }
 
     public class HydraulicEventValue(Guid definitionId, double referenceValue, string valueIdentifier)
@@ -85,7 +89,7 @@ namespace FendaVia.Influx.SpecializedRepositories
         public List<RainEvent> RainEvents { get; } = [];
 
         public IEnumerable<RainEvent> GetRainEvents(RainEventQuery query)
-            => RainEvents.Where(r => r.EntityId == query.EntityId && r.StartTime <= query.EndTime && (r.EndTime == null || r.EndTime >= query.StartTime)).ToList();
+            => RainEvents.Where(r => r.EntityId == query.EntityId && HydraulicEvent.Overlaps(r.StartTime, r.EndTime, query.StartTime, query.EndTime)).ToList();
     }
 }
 
@@ -230,17 +234,20 @@ namespace FendaVia.Influx.Hierarchies
     /// <summary>The hierarchy follows <see cref="EntityBase.Parent"/>; there is no rights model, so all entities are visible.</summary>
     public class HierarchyService(IExecutionEntityStore entityStore) : IHierarchyService
     {
-        public IEnumerable<T> GetAncestors<T>(string hierarchy, Guid entityId)
+        public IEnumerable<T> GetAncestors<T>(string hierarchy, Guid entityId) => Chain(entityStore.GetEntity(entityId)).OfType<T>();
+
+        public IEnumerable<EntityBase> GetDescendantsUsingDefaultHierarchyAndRightsFilter(Guid entityId)
+            => entityStore.Entities.Where(e => e.Id != entityId && Chain(e).Any(a => a.Id == entityId));
+
+        /// <summary>The entity and its ancestors, root first.</summary>
+        private static List<EntityBase> Chain(EntityBase entity)
         {
             var chain = new List<EntityBase>();
-            for (var entity = entityStore.GetEntity(entityId); entity != null; entity = entity.Parent)
+            for (; entity != null; entity = entity.Parent)
             {
                 chain.Insert(0, entity);
             }
-            return chain.OfType<T>();
+            return chain;
         }
-
-        public IEnumerable<EntityBase> GetDescendantsUsingDefaultHierarchyAndRightsFilter(Guid entityId)
-            => entityStore.Entities.Where(e => GetAncestors<EntityBase>(StandardHierarchies.Default, e.Id).Any(a => a.Id == entityId) && e.Id != entityId);
     }
 }
