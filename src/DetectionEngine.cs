@@ -383,17 +383,15 @@ namespace FendaVia.Influx.HydraulicEvent
             Guid areaId,
             HydraulicEventComputationChanges changes)
         {
-            // SingleOrDefault throws if more than one rain definition is enabled and attached.
-            // Having none is also treated as an error, so every processed area requires exactly
-            // one.
-            var rainDefinition = this.definitionsToCompute.OfType<HydraulicEventRainDefinition>().SingleOrDefault();
+            // SingleOrDefault throws if more than one rain definition exists. Having none is also
+            // treated as an error, so every processed area requires exactly one.
+            var rainDefinition = this.allDefinitions.OfType<HydraulicEventRainDefinition>().SingleOrDefault();
             if (rainDefinition == null)
             {
                 throw new InvalidOperationException("Rain event definition not found");
             }
 
-            // definitionsToCompute holds only enabled definitions, so this check is reached only
-            // with an enabled rain definition.
+            // A disabled rain definition adds no rain events.
             if (!rainDefinition.Enabled)
             {
                 return;
@@ -516,7 +514,7 @@ namespace FendaVia.Influx.HydraulicEvent
             // A group is discarded, with no parent and no children, when it holds no rain event
             // that matches a return-period filter and holds no non-rain events. Rain-only groups
             // without a matching rain event are therefore dropped.
-            if (this.AreThereAnyEventsToCombine(combinedEvents, definitions))
+            if (this.AreThereAnyEventsToCombine(combinedEvents, this.allDefinitions))
             {
                 return new List<Influx.SpecializedRepositories.HydraulicEvent>();
             }

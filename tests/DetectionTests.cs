@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using FendaVia.Influx.Execution;
+using FendaVia.Influx.HydraulicEvent.Entities;
 using FendaVia.Influx.SpecializedRepositories;
 using Microsoft.Extensions.DependencyInjection;
 using StoredEvent = FendaVia.Influx.SpecializedRepositories.HydraulicEvent;
@@ -42,6 +44,20 @@ public class DetectionTests
         var children = Stored(host, TestHost.North).Where(e => e.ParentId == Guid.Parse((string)events[2]["id"])).ToList();
         Assert.Equal(3, children.Count);
         Assert.All(children, c => Assert.Single(c.ReferenceValues.Select(v => v.DefinitionId).Distinct()));
+    }
+
+    [Fact]
+    public async Task DisabledRainDefinitionAddsNoRainButKeepsTheOtherEvents()
+    {
+        await using var host = await TestHost.StartAsync(d => d["entities"]["HydraulicEventRainDefinition"][0]["Enabled"] = false);
+
+        Assert.False((bool)(await host.DetectAsync())["faulted"]);
+
+        var events = await host.GetEventsAsync();
+        Assert.Equal(["North 09:00-10:30", "South 07:00-10:00", "North 02:00-05:00"], events.Select(Describe));
+        Assert.DoesNotContain(events, e => e["values"].AsObject().Any(v => v.Key.StartsWith("Rain_Event_") && v.Value["value"] != null));
+        var rain = host.App.Services.GetRequiredService<IExecutionEntityStore>().GetEntities<HydraulicEventRainDefinition>().Single();
+        Assert.DoesNotContain(Stored(host, TestHost.North).Concat(Stored(host, TestHost.South)), e => e.DefinitionId == rain.Id || e.ReferenceValues.Any(v => v.DefinitionId == rain.Id));
     }
 
     [Fact]

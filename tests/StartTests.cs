@@ -91,8 +91,8 @@ public class StartTests
         Assert.Null(host.App);
         Assert.Equal(
             ["Error: Validation error: ConfigurableDefinition 'High level': Reference 1 of 'High level' is not set",
-             "Error: Validation error: AreaAttachedSeriesPredefinedDefinition 'Data VolumeOfSewerNetworkSpilledFlow': The condition '{0}' must be greater than",
-             "Error: Validation error: AreaAttachedSeriesPredefinedDefinition 'Data MaximumBranchFillingPercentage': The condition '{0}' must be greater than"],
+             "Error: Validation error: AreaAttachedSeriesPredefinedDefinition 'Data VolumeOfSewerNetworkSpilledFlow': The condition 'Data VolumeOfSewerNetworkSpilledFlow' must be greater than",
+             "Error: Validation error: AreaAttachedSeriesPredefinedDefinition 'Data MaximumBranchFillingPercentage': The condition 'Data MaximumBranchFillingPercentage' must be greater than"],
             host.Logs.Where(l => l.Contains("Validation")));
         Assert.Contains("Error: The configuration has 3 error(s): it is not activated", host.Logs);
         Assert.DoesNotContain(host.Logs, l => l.Contains("Task registered"));

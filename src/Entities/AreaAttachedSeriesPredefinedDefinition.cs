@@ -94,7 +94,7 @@ public class AreaAttachedSeriesPredefinedDefinition : PredefinedHydraulicEventDe
         // zero conditions or more than one also adds the error.
         if (Conditions.Count != 1 || Conditions[0] is not ConfigurationConditionGreater)
         {
-            context.AddError(HydraulicEventResources.ConditionGreaterRequired);
+            context.AddError(string.Format(HydraulicEventResources.ConditionGreaterRequired, Name));
         }
     }
 }
