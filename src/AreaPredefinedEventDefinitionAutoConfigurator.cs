@@ -66,7 +66,7 @@ namespace FendaVia.Influx.HydraulicEvent
                     Consts.SewerStoragePercentageTimeSeriesTag,
                     Consts.SewerStoragePercentageTimeSeriesTag,
                     AggregationFunction.Max,
-                    context.GetQuantity(StandardQuantities.Volume),
+                    context.GetQuantity(StandardQuantities.Percentage),
                     StoragePercentageConditionThreshold);
 
                 sewerStoragePercentageDefinition.Mnemonic = Consts.SewerStoragePercentageDefinitionId;
@@ -84,7 +84,7 @@ namespace FendaVia.Influx.HydraulicEvent
                     Consts.StorageTankStoragePercentageTimeSeriesTag,
                     Consts.StorageTankStoragePercentageTimeSeriesTag,
                     AggregationFunction.Max,
-                    context.GetQuantity(StandardQuantities.Volume),
+                    context.GetQuantity(StandardQuantities.Percentage),
                     StoragePercentageConditionThreshold);
 
                 storageTankStoragePercentageDefinition.Mnemonic = Consts.StorageTankStoragePercentageDefinitionId;

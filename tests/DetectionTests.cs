@@ -100,8 +100,16 @@ public class DetectionTests
     }
 
     [Fact]
-    public async Task RainOnlyGroupIsKeptOnlyWithAListedReturnPeriod()
+    public async Task RainOnlyGroupIsKeptOnlyWithAListedReturnPeriodAndAnUnknownOneIsLeftEmpty()
     {
+        await using (var unknown = await TestHost.StartAsync(d => d["areas"][1]["rainEvents"][0]["returnPeriod"]["label"] = "2 years"))
+        {
+            await unknown.DetectAsync();
+            var north = (await unknown.GetEventsAsync(TestHost.North))[1];
+            Assert.Equal("North 01:00-05:00", Describe(north));
+            Assert.Null(north["values"]["Rain_Event_Return_Period"]["value"]);
+        }
+
         await using (var unlisted = await TestHost.StartAsync())
         {
             await unlisted.DetectAsync();

@@ -38,6 +38,7 @@ public class WebApiTests
         Assert.Equal("mm", (string)values["Rain_Event_Accumulation"]["quantityDisplaySymbol"]);
         Assert.Equal("1 year", (string)values["Rain_Event_Return_Period"]["displayValue"]);
         Assert.Equal("2.00:00:00", (string)values["Rain_Event_Dry_Period"]["displayValue"]);
+        Assert.Equal("90 %", $"{values["MaximumBranchFillingPercentage"]["displayValue"]} {values["MaximumBranchFillingPercentage"]["quantityDisplaySymbol"]}");
         Assert.Null(values[DetectionTests.Level]["value"]);
         Assert.Null(values[DetectionTests.Level]["displayValue"]);
     }

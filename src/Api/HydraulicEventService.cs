@@ -69,8 +69,8 @@ public class HydraulicEventService : IHydraulicEventService
         {
             var area = executionEntityStore.GetEntity(hydraulicEvent.AreaId);
             // Events are fetched for all areas and filtered here by membership in the root's
-            // subtree, which includes the root itself.
-            if (!areaIds.Contains(area.Id))
+            // subtree, which includes the root itself; an event whose area is gone is left out.
+            if (area == null || !areaIds.Contains(area.Id))
             {
                 continue;
             }

@@ -163,9 +163,9 @@ namespace FendaVia.Influx.HydraulicEvent.Entities
             {
                 var rainService = ServiceProvider.GetService<IRainService>();
                 var rainClassification = rainService.GetRainClassification();
-                // The stored index is resolved against the current classification; ElementAt
-                // throws if the classification has since lost inputs so the index is out of range.
-                var returnPeriodLabel = rainClassification.ReturnPeriod?.Inputs?.ElementAt((int)returnPeriodValue.ReferenceValue)?.Label;
+                // The stored index is resolved against the current classification; an index that
+                // the classification has since lost gives a null label.
+                var returnPeriodLabel = rainClassification.ReturnPeriod?.Inputs?.ElementAtOrDefault((int)returnPeriodValue.ReferenceValue)?.Label;
                 formattedValues.Add(ReturnPeriodReferenceValueKey,
                     new ClientFormattedDoubleValue(returnPeriodValue.ReferenceValue, returnPeriodLabel, returnPeriodLabel));
             }
@@ -262,11 +262,10 @@ namespace FendaVia.Influx.HydraulicEvent.Entities
 
         private HydraulicEventValue GetReturnPeriodValueValue(RainEvent rainEvent, RainClassification classification)
         {
-            // A return period label that is absent from the classification gives an index of -1
-            // rather than null, if IndexOf follows the usual convention; null arises only when the
-            // classification has no inputs.
+            // A return period label that is absent from the classification gives an index of -1,
+            // and a classification with no inputs gives null; neither is stored.
             var returnPeriodIndex = classification.ReturnPeriod?.Inputs?.IndexOf(i => i.Label == rainEvent?.ReturnPeriod?.Label);
-            if (returnPeriodIndex == null)
+            if (returnPeriodIndex == null || returnPeriodIndex < 0)
             {
                 return null;
             }

@@ -68,16 +68,17 @@ namespace FendaVia.Em2s.Configuration
         public const string Flow = "Flow";
         public const string Volume = "Volume";
         public const string Precipitation = "Precipitation";
+        public const string Percentage = "Percentage";
     }
 
     public class StandardQuantity : Quantity
     {
-        internal static readonly StandardQuantity[] All = [new(StandardQuantities.Flow, "m3/s"), new(StandardQuantities.Volume, "m3"), new(StandardQuantities.Precipitation, "mm")];
+        internal static readonly StandardQuantity[] All = [new(StandardQuantities.Flow, "m3/s"), new(StandardQuantities.Volume, "m3"), new(StandardQuantities.Precipitation, "mm"), new(StandardQuantities.Percentage, "%", 100)];
 
-        private StandardQuantity(string name, string symbol)
+        private StandardQuantity(string name, string symbol, double factor = 1)
         {
             Name = name;
-            DisplayConfiguration = new QuantityDisplayConfiguration { DisplayUnit = new Unit { Symbol = symbol } };
+            DisplayConfiguration = new QuantityDisplayConfiguration { DisplayUnit = new Unit { Symbol = symbol, Factor = factor } };
         }
 
         internal static StandardQuantity Find(string name) => All.SingleOrDefault(q => q.Name == name);

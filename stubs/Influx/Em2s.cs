@@ -85,6 +85,9 @@ namespace FendaVia.Em2s
     public class Unit
     {
         public string Symbol { get; set; }
+
+        /// <summary>What a stored value is multiplied by to show it in this unit: 100 shows a fraction of 0.9 as 90 %.</summary>
+        public double Factor { get; set; } = 1;
     }
 
     /// <summary>Checks that throw on a broken rule.</summary>

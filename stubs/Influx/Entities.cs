@@ -140,10 +140,10 @@ namespace FendaVia.Influx.Entities.HydraulicEvent
         /// <summary>The value keys of the definition, with their headers.</summary>
         public abstract IDictionary<string, string> GetValueDefinitions();
 
-        /// <summary>Formats in the invariant culture offline, and in the user's culture otherwise.</summary>
+        /// <summary>Formats in the quantity's display unit, in the invariant culture offline, and in the user's culture otherwise.</summary>
         protected FormattedDataSample GetFormattedDataSample(DataSample<double> dataSample, bool formatForOffline)
         {
-            var text = dataSample.Value.ToString("0.###", formatForOffline ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture);
+            var text = (dataSample.Value * (Quantity?.DisplayConfiguration?.DisplayUnit?.Factor ?? 1)).ToString("0.###", formatForOffline ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture);
             return new FormattedDataSample(dataSample.Value, text, text);
         }
     }
