@@ -180,9 +180,7 @@ namespace FendaVia.Influx.HydraulicEvent
 
                 // Last() is taken from the reduced table, so each kept entry differs from the one
                 // before it. Samples that repeat the previous result are dropped.
-                bool flag = groupedByTime[item] != reducedTimesWithConditionCheck.Last().Value;
-
-                if (flag)
+                if (groupedByTime[item] != reducedTimesWithConditionCheck.Last().Value)
                 {
                     reducedTimesWithConditionCheck.Add(item, groupedByTime[item]);
                 }
@@ -197,7 +195,7 @@ namespace FendaVia.Influx.HydraulicEvent
         /// <param name="eventsIntervals"></param>
         private static IList<TimeInterval> ApplyClosingDuration(TimeSpan closingDuration, List<TimeInterval> eventsIntervals)
         {
-            List<TimeInterval> ClosedEventIntervals = new List<TimeInterval>() { eventsIntervals.First() };
+            List<TimeInterval> closedEventIntervals = new List<TimeInterval>() { eventsIntervals.First() };
 
             if (eventsIntervals.Count == 0)
             {
@@ -206,7 +204,7 @@ namespace FendaVia.Influx.HydraulicEvent
 
             for (int i = 1; i < eventsIntervals.Count; i++)
             {
-                TimeInterval previousInterval = ClosedEventIntervals.Last();
+                TimeInterval previousInterval = closedEventIntervals.Last();
                 TimeInterval currentInterval = eventsIntervals[i];
 
                 // Gaps are measured from the end of the last merged interval. A gap equal to the
@@ -220,11 +218,11 @@ namespace FendaVia.Influx.HydraulicEvent
                 }
                 else
                 {
-                    ClosedEventIntervals.Add(currentInterval);
+                    closedEventIntervals.Add(currentInterval);
                 }
             }
 
-            return ClosedEventIntervals;
+            return closedEventIntervals;
         }
 
         private static IList<TimeInterval> GetEventsIntervals(
@@ -289,10 +287,10 @@ namespace FendaVia.Influx.HydraulicEvent
             // Reads past the requested end by the larger of the two durations, so an event
             // starting near the period end can still be confirmed or closed. For example, with
             // detection 15 min, closing 1 h and end 12:00, samples are read up to 13:00.
-            var extendedEndDate = detectionDuration > closingDuration ? detectionDuration : closingDuration;
+            var endDateExtension = detectionDuration > closingDuration ? detectionDuration : closingDuration;
 
             return triggerTimeSeries
-                .GetDataSamples(startDate, endDate.Add(extendedEndDate))
+                .GetDataSamples(startDate, endDate.Add(endDateExtension))
                 .Where(ds => ds.IsNotMissing())
                 .ToList();
         }
@@ -336,9 +334,9 @@ namespace FendaVia.Influx.HydraulicEvent
             var definitionEvents = combinedEvents.Where(e => e.DefinitionId == definition.Id).ToList();
             // Rain values are built from the rain children of the group, not read from a reference
             // series.
-            if (definition is HydraulicEventRainDefinition realDefinition)
+            if (definition is HydraulicEventRainDefinition rainDefinition)
             {
-                values.AddRange(realDefinition.CombineRainEventsValues(definitionEvents));
+                values.AddRange(rainDefinition.CombineRainEventsValues(definitionEvents));
                 return values;
             }
             if (definition is HydraulicEventDefinition basicDefinition)
@@ -514,7 +512,7 @@ namespace FendaVia.Influx.HydraulicEvent
             // A group is discarded, with no parent and no children, when it holds no rain event
             // that matches a return-period filter and holds no non-rain events. Rain-only groups
             // without a matching rain event are therefore dropped.
-            if (this.AreThereAnyEventsToCombine(combinedEvents, this.allDefinitions))
+            if (this.AreThereNoEventsToCombine(combinedEvents, this.allDefinitions))
             {
                 return new List<Influx.SpecializedRepositories.HydraulicEvent>();
             }
@@ -560,7 +558,7 @@ namespace FendaVia.Influx.HydraulicEvent
             return globalAndChildrenEvents;
         }
 
-        private bool AreThereAnyEventsToCombine(IList<Influx.SpecializedRepositories.HydraulicEvent> combinedEvents, IList<HydraulicEventDefinitionBase> definitions)
+        private bool AreThereNoEventsToCombine(IList<Influx.SpecializedRepositories.HydraulicEvent> combinedEvents, IList<HydraulicEventDefinitionBase> definitions)
         {
             var rainDefinition = definitions.OfType<HydraulicEventRainDefinition>().SingleOrDefault();
             if (rainDefinition == null)
