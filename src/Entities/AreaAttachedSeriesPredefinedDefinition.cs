@@ -59,7 +59,7 @@ public class AreaAttachedSeriesPredefinedDefinition : PredefinedHydraulicEventDe
     }
 
 
-    /// <inhertidoc />
+    /// <inheritdoc />
     public override HydraulicEventTriggerAndReferenceTimeSeries GetAreaSourceAndReferenceTimeSeries(IHierarchyService hierarchyService, Guid areaId)
     {
         var entityStore = ServiceProvider.GetService<IExecutionEntityStore>();
@@ -86,7 +86,7 @@ public class AreaAttachedSeriesPredefinedDefinition : PredefinedHydraulicEventDe
         };
     }
 
-    /// <inhertidoc />
+    /// <inheritdoc />
     protected override void OnValidate(IObjectValidationContext context)
     {
         base.OnValidate(context);

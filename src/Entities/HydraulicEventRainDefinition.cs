@@ -68,7 +68,7 @@ namespace FendaVia.Influx.HydraulicEvent.Entities
                 result.Add(dryPeriodValue);
             }
 
-            var returnPeriod = GetReturnPeriodValueValue(rainEvent, classification);
+            var returnPeriod = GetReturnPeriodValue(rainEvent, classification);
             if (returnPeriod != null)
             {
                 result.Add(returnPeriod);
@@ -115,8 +115,8 @@ namespace FendaVia.Influx.HydraulicEvent.Entities
                         // Only the dry period before the first event counts for the merged event,
                         // because the gaps between the merged events are not dry time ahead of the
                         // combined rain.
-                        var totalDryPeriod = rainEventValues.Value.First().ReferenceValue;
-                        result.Add(new HydraulicEventValue(Id, totalDryPeriod, DryPeriodReferenceValueKey));
+                        var firstDryPeriod = rainEventValues.Value.First().ReferenceValue;
+                        result.Add(new HydraulicEventValue(Id, firstDryPeriod, DryPeriodReferenceValueKey));
                         break;
                 }
             }
@@ -260,7 +260,7 @@ namespace FendaVia.Influx.HydraulicEvent.Entities
             return null;
         }
 
-        private HydraulicEventValue GetReturnPeriodValueValue(RainEvent rainEvent, RainClassification classification)
+        private HydraulicEventValue GetReturnPeriodValue(RainEvent rainEvent, RainClassification classification)
         {
             // A return period label that is absent from the classification gives an index of -1,
             // and a classification with no inputs gives null; neither is stored.
