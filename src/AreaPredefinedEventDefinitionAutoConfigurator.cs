@@ -108,7 +108,7 @@ namespace FendaVia.Influx.HydraulicEvent
         {
             // Defaults start enabled, with one hour to confirm an event and one hour without
             // trigger before it closes, and one "greater than" condition.
-            var defaultStoragePercentageDefinition = new AreaAttachedSeriesPredefinedDefinition
+            return new AreaAttachedSeriesPredefinedDefinition
             {
                 Order = order,
                 Name = name,
@@ -129,7 +129,6 @@ namespace FendaVia.Influx.HydraulicEvent
                     }
                 }
             };
-            return defaultStoragePercentageDefinition;
         }
     }
 }

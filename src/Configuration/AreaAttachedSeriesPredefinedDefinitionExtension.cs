@@ -19,7 +19,7 @@ namespace FendaVia.Influx.HydraulicEvent.Configuration
         {
             // The mnemonic is the fixed identifier of the predefined definition; null is returned
             // when it is absent, and SingleOrDefault throws if two definitions share it.
-            return GetExistingAreaEventDefinitions(entities).SingleOrDefault(e => e.Mnemonic == "98B389E5-0E59-4E3F-BDEE-43D5ED4DDEE5");
+            return GetExistingAreaEventDefinitions(entities).SingleOrDefault(e => e.Mnemonic == Consts.WasteWaterDischargedVolumeDefinitionId);
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace FendaVia.Influx.HydraulicEvent.Configuration
         {
             // The lookup matches on a fixed mnemonic, not a display name, so renaming the
             // definition does not break it; null is returned when it is absent.
-            return GetExistingAreaEventDefinitions(entities).SingleOrDefault(e => e.Mnemonic == "9C4F1CDF-C5BA-4AD2-9F06-37295B4D871C");
+            return GetExistingAreaEventDefinitions(entities).SingleOrDefault(e => e.Mnemonic == Consts.StorageTankStoragePercentageDefinitionId);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace FendaVia.Influx.HydraulicEvent.Configuration
         {
             // The same rule applies here: exact mnemonic match, null if absent, and an exception
             // if the mnemonic is duplicated.
-            return GetExistingAreaEventDefinitions(entities).SingleOrDefault(e => e.Mnemonic == "62988D28-4F2B-4FD2-9E38-034A242CDE74");
+            return GetExistingAreaEventDefinitions(entities).SingleOrDefault(e => e.Mnemonic == Consts.SewerStoragePercentageDefinitionId);
         }
 
         /// <summary>

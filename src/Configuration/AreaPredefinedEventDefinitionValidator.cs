@@ -15,17 +15,17 @@ internal class AreaPredefinedEventDefinitionValidator : IConfigurationVersionVal
     {
         if (context.EntityStore.GetWasteWaterDischargedVolumeDefinition() == null)
         {
-            context.AddError(string.Format(HydraulicEventResources.WasteWaterDischargedVolumeEventDefinitionNotFound));
+            context.AddError(HydraulicEventResources.WasteWaterDischargedVolumeEventDefinitionNotFound);
         }
 
         if (context.EntityStore.GetStorageTankStoragePercentageDefinition() == null)
         {
-            context.AddError(string.Format(HydraulicEventResources.StorageTankStoragePercentageEventDefinitionNotFound));
+            context.AddError(HydraulicEventResources.StorageTankStoragePercentageEventDefinitionNotFound);
         }
 
         if (context.EntityStore.GetSewerStoragePercentageDefinition() == null)
         {
-            context.AddError(string.Format(HydraulicEventResources.SewerStoragePercentageEventDefinitionNotFound));
+            context.AddError(HydraulicEventResources.SewerStoragePercentageEventDefinitionNotFound);
         }
     }
 }
