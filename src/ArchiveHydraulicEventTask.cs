@@ -106,9 +106,9 @@ public class ArchiveHydraulicEventTask : InfluxEntityTask, ITaskWithUserOptions
     /// <inheritdoc/>
     public TaskUserParameters GetUserRunDefaultOptions()
     {
-        var service = ServiceProvider.GetService<IClientTimeZoneService>();
+        var clientTimeZoneService = ServiceProvider.GetService<IClientTimeZoneService>();
         var appSettingsService = ServiceProvider.GetService<IApplicationSettingsService>();
-        var userParameterHelper = new HydraulicEventUserParametersHelper(service, appSettingsService);
+        var userParameterHelper = new HydraulicEventUserParametersHelper(clientTimeZoneService, appSettingsService);
 
         // The default range runs from the start of the client's current day to now, rounded to
         // seconds.

@@ -23,7 +23,7 @@ public class HydraulicEventService : IHydraulicEventService
     private readonly IInfluxContext influxContext;
     private readonly Microsoft.Extensions.Configuration.IConfiguration configuration;
     private readonly ILogger<HydraulicEventService> logger;
-    private readonly IReadOnlyCollection<HydraulicEventDefinitionBase> allDefinitions;
+    private readonly IReadOnlyCollection<HydraulicEventDefinitionBase> definitionsAttachedToArea;
 
     public HydraulicEventService(IExecutionEntityStore executionEntityStore,
         IHydraulicEventManager hydraulicEventManager, IHierarchyService hierarchyService,
@@ -36,7 +36,7 @@ public class HydraulicEventService : IHydraulicEventService
         this.configuration = configuration;
         this.logger = logger;
 
-        allDefinitions = executionEntityStore.GetEntities<HydraulicEventDefinitionBase>()
+        definitionsAttachedToArea = executionEntityStore.GetEntities<HydraulicEventDefinitionBase>()
             .Where(d => d.IsAttachedToArea)
             .ToReadOnlyCollection();
     }
@@ -135,7 +135,7 @@ public class HydraulicEventService : IHydraulicEventService
     private void AddPredefinedDefinitionValuesHeaderToTable(DataTable table)
     {
         // Predefined definitions appear in descending Order, so the highest Order comes first.
-        foreach (var definition in allDefinitions.OfType<PredefinedHydraulicEventDefinition>()
+        foreach (var definition in definitionsAttachedToArea.OfType<PredefinedHydraulicEventDefinition>()
                      .OrderByDescending(d => d.Order))
         {
             AddDefinitionValuesToTable(definition, table);
@@ -162,7 +162,7 @@ public class HydraulicEventService : IHydraulicEventService
     {
         // Rain columns are optional here. The configuration validator reports a missing rain
         // definition separately.
-        var rainDefinition = allDefinitions.OfType<HydraulicEventRainDefinition>().FirstOrDefault();
+        var rainDefinition = definitionsAttachedToArea.OfType<HydraulicEventRainDefinition>().FirstOrDefault();
         if (rainDefinition == null)
         {
             return;
@@ -201,12 +201,12 @@ public class HydraulicEventService : IHydraulicEventService
     {
         // Values from all configurable definitions are merged and sorted alphabetically by header
         // name, not grouped by definition.
-        var definitions = allDefinitions.OfType<ConfigurableDefinition>()
+        var valueDefinitions = definitionsAttachedToArea.OfType<ConfigurableDefinition>()
             .SelectMany(d => d.GetValueDefinitions())
             .OrderBy(v => v.Value);
-        foreach (var definition in definitions)
+        foreach (var valueKeyItem in valueDefinitions)
         {
-            AddDefinitionValueColumn(table, definition);
+            AddDefinitionValueColumn(table, valueKeyItem);
         }
     }
 
